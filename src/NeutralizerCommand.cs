@@ -1,0 +1,8 @@
+namespace WeatherNeutralizer;
+
+internal enum NeutralizerCommand
+{
+    None,
+    Purchase,
+    Info
+}
