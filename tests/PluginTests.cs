@@ -137,7 +137,7 @@ public sealed class PluginTests
         World.Until(() => World.Moon.currentWeather == LevelWeatherType.None);
         World.Run(0.5);
         Assert.Contains("WeatherNeutralizer_Launch from 0.0", world.Output);
-        Assert.DoesNotContain("volume 0.70", world.Output);
+        Assert.Contains("WeatherNeutralizer_Charge from 0.00 s at volume 0.30", world.Output);
         Assert.DoesNotContain("[Camera shake]", world.Output);
         Assert.DoesNotContain("[Creature noise]", world.Output);
     }
