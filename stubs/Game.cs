@@ -59,7 +59,6 @@ public class Terminal : MonoBehaviour
     public int numberOfItemsInDropship;
     public TMP_InputField screenText = new();
     public int textAdded;
-    public TerminalNode? currentNode;
 
     /// <summary>What the player does: types a sentence and presses enter.</summary>
     public void Submit(string sentence)
@@ -78,7 +77,6 @@ public class Terminal : MonoBehaviour
 
     public void LoadNewNode(TerminalNode node)
     {
-        currentNode = node;
         screenText.text = node.clearPreviousText ? node.displayText : screenText.text + "\n" + node.displayText;
         textAdded = 0;
         Console.WriteLine("[Terminal] " + node.displayText.TrimEnd().Replace("\n", "\n           "));
