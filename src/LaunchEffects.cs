@@ -91,7 +91,7 @@ namespace WeatherNeutralizer
             float d = Vector3.Distance(player.transform.position, root.transform.position);
             if (!firing)
             { if (d <= 18) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big); return; }
-            if (d <= 18) HUDManager.Instance.ShakeCamera(ScreenShakeType.VeryStrong); else if (d <= 35) HUDManager.Instance.ShakeCamera(ScreenShakeType.Small); else if (d <= 55) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big);
+            if (d <= 18) HUDManager.Instance.ShakeCamera(ScreenShakeType.VeryStrong); else if (d <= 35) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big); else if (d <= 55) HUDManager.Instance.ShakeCamera(ScreenShakeType.Small);
         }
         /// <summary>
         /// Sets whichever colour property the chosen shader exposes.
