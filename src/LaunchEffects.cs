@@ -34,12 +34,12 @@ namespace WeatherNeutralizer
             // Backdating the start lets a late call join mid-sequence. With elapsed 4.0 the launch
             // clip starts 0.8 s in and the charge clip is skipped.
             float start = Time.realtimeSinceStartup - elapsed;
-            if (elapsed < 3.2) { source.clip = charge; source.time = elapsed; source.Play(); }
+            if (elapsed < PurchasePolicy.ChargeSeconds) { source.clip = charge; source.time = elapsed; source.Play(); }
             // The charge rumble fires once at 2.35 s. It is already counted as done when the
             // sequence starts past that point.
             float rumbleAt = 2.35f; bool rumbled = elapsed >= rumbleAt;
             // Cancel destroys root, which ends this loop and the sequence early.
-            while (root != null && Time.realtimeSinceStartup - start < 3.2)
+            while (root != null && Time.realtimeSinceStartup - start < PurchasePolicy.ChargeSeconds)
             { if (!rumbled && Time.realtimeSinceStartup - start >= rumbleAt) { rumbled = true; ShakeNearShip(false); } yield return null; }
             if (root == null) yield break;
             // Time past the 3.2 s charge phase, never negative. The launch clip only plays if this

@@ -274,7 +274,7 @@ public sealed class NeutralizerRuntime : MonoBehaviour
             return;
         }
         // Clears 4.6 seconds after the purchase, measured on the Now clock.
-        if (Now - active.Started < 4.6) return;
+        if (Now - active.Started < PurchasePolicy.ClearSeconds) return;
         try
         {
             WeatherControl.Clear(active.Level, true);
@@ -399,7 +399,7 @@ public sealed class NeutralizerRuntime : MonoBehaviour
     {
         // Each launch id plays once. A peer arriving 4.6 seconds or more after the start plays
         // nothing.
-        if (id == playedSequence || elapsed >= 4.6) return;
+        if (id == playedSequence || elapsed >= PurchasePolicy.ClearSeconds) return;
         playedSequence = id;
         LaunchEffects.Play(this, elapsed);
     }

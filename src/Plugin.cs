@@ -5,7 +5,7 @@ using HarmonyLib;
 
 namespace WeatherNeutralizer;
 
-[BepInPlugin("torvilix.weatherneutralizer", "Weather Neutralizer", "1.1.0")]
+[BepInPlugin(Guid, Name, Version)]
 [BepInDependency("imabatby.lethallevelloader", BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {
