@@ -44,12 +44,12 @@ namespace WeatherNeutralizer
             if (root == null) yield break;
             // Time past the 3.2 s charge phase, never negative. The launch clip only plays if this
             // is still inside its length.
-            float n = Mathf.Max(0, Time.realtimeSinceStartup - start - 3.2f);
+            float sinceLaunch = Mathf.Max(0, Time.realtimeSinceStartup - start - 3.2f);
             source.Stop();
-            if (n < launch.length) { source.clip = launch; source.time = n; source.Play(); }
+            if (sinceLaunch < launch.length) { source.clip = launch; source.time = sinceLaunch; source.Play(); }
             // The firing shake only happens within the first 0.35 s of launch, so joining later
             // gives no shake.
-            if (n < .35f) ShakeNearShip(true);
+            if (sinceLaunch < .35f) ShakeNearShip(true);
             // Creature alerts only come from the server and never while the ship is in orbit.
             if (StartOfRound.Instance.IsServer && !StartOfRound.Instance.inShipPhase && RoundManager.Instance != null)
                 RoundManager.Instance.PlayAudibleNoise(root.transform.position, 35, .9f, 0, false, 731947);
@@ -88,10 +88,10 @@ namespace WeatherNeutralizer
             // A dead local player feels the shake through the player being spectated.
             if (player.isPlayerDead) player = player.spectatedPlayerScript;
             if (player == null || player.isPlayerDead || player.isInsideFactory) return;
-            float d = Vector3.Distance(player.transform.position, root.transform.position);
+            float distance = Vector3.Distance(player.transform.position, root.transform.position);
             if (!firing)
-            { if (d <= 18) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big); return; }
-            if (d <= 18) HUDManager.Instance.ShakeCamera(ScreenShakeType.VeryStrong); else if (d <= 35) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big); else if (d <= 55) HUDManager.Instance.ShakeCamera(ScreenShakeType.Small);
+            { if (distance <= 18) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big); return; }
+            if (distance <= 18) HUDManager.Instance.ShakeCamera(ScreenShakeType.VeryStrong); else if (distance <= 35) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big); else if (distance <= 55) HUDManager.Instance.ShakeCamera(ScreenShakeType.Small);
         }
         /// <summary>
         /// Sets whichever colour property the chosen shader exposes.
@@ -109,26 +109,26 @@ namespace WeatherNeutralizer
         /// frame.
         /// </summary>
         static GameObject Primitive(string name, PrimitiveType type, Transform parent, Vector3 scale, Material material)
-        { GameObject o = GameObject.CreatePrimitive(type); o.name = name; o.transform.SetParent(parent, false); o.transform.localScale = scale; Collider c = o.GetComponent<Collider>(); c.enabled = false; Object.Destroy(c); o.GetComponent<Renderer>().sharedMaterial = material; return o; }
+        { GameObject primitive = GameObject.CreatePrimitive(type); primitive.name = name; primitive.transform.SetParent(parent, false); primitive.transform.localScale = scale; Collider collider = primitive.GetComponent<Collider>(); collider.enabled = false; Object.Destroy(collider); primitive.GetComponent<Renderer>().sharedMaterial = material; return primitive; }
         static AudioClip MakeSound(string name, float seconds, bool firing)
         {
             // The fixed seed makes the generated noise, and so each clip, identical every time it
             // is built.
-            const int rate = 24000; float[] data = new float[(int)(seconds * rate)]; double phase = 0, lowHz = 0; uint seed = 18473;
-            // lowHz is a one-pole low-pass of the noise, which gives a deep rumble for the launch
+            const int rate = 24000; float[] data = new float[(int)(seconds * rate)]; double phase = 0, lowPass = 0; uint seed = 18473;
+            // lowPass is a one-pole low-pass of the noise, which gives a deep rumble for the launch
             // burn.
-            for (int i = 0; i < data.Length; i++) { double time = i / (double)rate, progress = time / seconds; seed = seed * 1664525 + 1013904223; double n = seed / 4294967295.0 * 2 - 1; lowHz += (n - lowHz) * .075;
+            for (int i = 0; i < data.Length; i++) { double time = i / (double)rate, progress = time / seconds; seed = seed * 1664525 + 1013904223; double noise = seed / 4294967295.0 * 2 - 1; lowPass += (noise - lowPass) * .075;
                 if (!firing)
                 {
                     // Pitch rises quadratically from 130 Hz to 1180 Hz over the clip.
                     phase += (130 + 1050 * progress * progress) * 2 * System.Math.PI / rate;
                     double swell = System.Math.Min(1, time * 10) * System.Math.Min(1, (seconds - time) * 30), mechanical = .65 + .35 * System.Math.Sin(System.Math.PI * 2 * time * (5 + progress * 12)), servo = .14 * System.Math.Sin(System.Math.PI * 2 * 48 * time) * (.25 + .75 * progress * progress);
-                    data[i] = (float)(swell * (mechanical * (.23 * System.Math.Sin(phase) + .09 * System.Math.Sin(phase * 1.505) + n * .035) + servo));
+                    data[i] = (float)(swell * (mechanical * (.23 * System.Math.Sin(phase) + .09 * System.Math.Sin(phase * 1.505) + noise * .035) + servo));
                 }
                 else
                 {
                     phase += (38 + 54 * System.Math.Exp(-time * 6)) * 2 * System.Math.PI / rate;
-                    double env = System.Math.Min(1, time * 100) * System.Math.Min(1, (seconds - time) * 18), ignition = .32 * n * System.Math.Exp(-time * 6.5), rumble = .56 * System.Math.Sin(phase) * System.Math.Exp(-time * 1.9), burn = .42 * lowHz * System.Math.Exp(-time * 1.3), whoosh = time > .85 ? System.Math.Sin(System.Math.PI * 2 * 1100 * time) * System.Math.Exp(-(time - .85) * 10) * .08 : 0;
+                    double env = System.Math.Min(1, time * 100) * System.Math.Min(1, (seconds - time) * 18), ignition = .32 * noise * System.Math.Exp(-time * 6.5), rumble = .56 * System.Math.Sin(phase) * System.Math.Exp(-time * 1.9), burn = .42 * lowPass * System.Math.Exp(-time * 1.3), whoosh = time > .85 ? System.Math.Sin(System.Math.PI * 2 * 1100 * time) * System.Math.Exp(-(time - .85) * 10) * .08 : 0;
                     // Tanh soft-clips the summed layers so peaks stay within the -1 to 1 range.
                     data[i] = (float)(env * .9 * System.Math.Tanh(1.2 * (ignition + rumble + burn + whoosh)));
                 }
