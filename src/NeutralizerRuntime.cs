@@ -55,7 +55,7 @@ public sealed class NeutralizerRuntime : MonoBehaviour
     /// </summary>
     private double Now => network is null ? Time.realtimeSinceStartup : network.ServerTime.Time;
 
-    private void Awake() => NeutralizerRuntime.Instance = this;
+    private void Awake() => Instance = this;
 
     private void Update()
     {
@@ -80,7 +80,7 @@ public sealed class NeutralizerRuntime : MonoBehaviour
             session = StartOfRound.Instance;
             sessionSince = Time.realtimeSinceStartup;
             ready = false;
-            NeutralizerRuntime.HasHostState = false;
+            HasHostState = false;
             launch = null;
             cleared.Clear();
         }
@@ -91,7 +91,7 @@ public sealed class NeutralizerRuntime : MonoBehaviour
         {
             ready = true;
             HostPrice = PurchasePolicy.Price(Plugin.Cost.Value);
-            NeutralizerRuntime.HasHostState = true;
+            HasHostState = true;
             LoadForecast();
             SendState();
         }
@@ -110,7 +110,7 @@ public sealed class NeutralizerRuntime : MonoBehaviour
         }
         // Clients ask for state with a kind-0 request every 2 seconds until a state message
         // arrives.
-        if (!NeutralizerRuntime.HasHostState && Time.realtimeSinceStartup >= nextSync)
+        if (!HasHostState && Time.realtimeSinceStartup >= nextSync)
         {
             nextSync = Time.realtimeSinceStartup + 2f;
             using FastBufferWriter writer = new(4, Allocator.Temp);
@@ -148,7 +148,7 @@ public sealed class NeutralizerRuntime : MonoBehaviour
     private void ResetSession()
     {
         ready = false;
-        NeutralizerRuntime.HasHostState = false;
+        HasHostState = false;
         session = null;
         launch = null;
         cleared.Clear();
@@ -354,9 +354,7 @@ public sealed class NeutralizerRuntime : MonoBehaviour
         writer.WriteValueSafe(active);
         double started = launch?.Started ?? 0;
         writer.WriteValueSafe(started);
-        // The price variable is reused here to hold the key count.
-        price = cleared.Count;
-        writer.WriteValueSafe(price);
+        writer.WriteValueSafe(cleared.Count);
         foreach (string key in cleared) writer.WriteValueSafe(key);
         if (target.HasValue) network.CustomMessagingManager.SendNamedMessage(StateMessage, target.Value, writer, NetworkDelivery.ReliableFragmentedSequenced);
         else network.CustomMessagingManager.SendNamedMessageToAll(StateMessage, writer, NetworkDelivery.ReliableFragmentedSequenced);
@@ -385,7 +383,7 @@ public sealed class NeutralizerRuntime : MonoBehaviour
         cleared.Clear();
         foreach (string key in incoming) cleared.Add(key);
         HostPrice = price;
-        NeutralizerRuntime.HasHostState = true;
+        HasHostState = true;
         ApplyForecasts();
         // Joins a running launch partway. For example, started at 100.0 with Now at 102.5 starts
         // the effects 2.5 seconds in.
